@@ -497,7 +497,7 @@ namespace ImageToolStudio
             steps.Clear();
             steps.AddRange(plan.Steps);
             states.Clear();
-            states.AddRange(steps.Select(delegate { return Ui.T("待发送"); }));
+            states.AddRange(steps.Select(delegate(CommandStep s) { return Ui.T("待发送"); }));
             delay.Value = plan.DelayMilliseconds;
             RefreshQueue(steps.Count - 1);
             progress.Text = Ui.T("已导入 ") + steps.Count + Ui.T(" 项，尚未下发");

@@ -12,8 +12,8 @@ namespace ImageToolStudio {
   public static readonly bool IsEnglish = true;
   private static readonly Dictionary<string,string> english=LoadEnglish();
   private static readonly Dictionary<int,string> commandNames=LoadNames();
-  public static string T(string chinese){ if(!IsEnglish||string.IsNullOrEmpty(chinese))return chinese; string t; if(english.TryGetValue(chinese,out t))return t; throw new InvalidDataException("Missing English translation: "+chinese); }
-  public static bool HasTranslation(string text){return english.ContainsKey(text);}
+  public static string T(string chinese){ if(!IsEnglish||string.IsNullOrEmpty(chinese))return chinese; string t; if(english.TryGetValue(chinese,out t)||english.TryGetValue(chinese.Trim(),out t))return t; throw new InvalidDataException("Missing English translation: "+chinese); }
+  public static bool HasTranslation(string text){return english.ContainsKey(text)||english.ContainsKey(text.Trim());}
   public static string CommandName(int row,string chinese){if(!IsEnglish)return chinese;string t;if(!commandNames.TryGetValue(row,out t))throw new InvalidDataException("Missing English command name: "+row);return t;}
   public static string CommandNote(string note){if(!IsEnglish||string.IsNullOrEmpty(note))return note;int i=note.LastIndexOf('：');return "Source HEX differs from command text. Outgoing bytes use the text column. Original HEX: "+note.Substring(i+1);}
   private static Dictionary<string,string> LoadEnglish(){
