@@ -29,14 +29,14 @@ namespace ImageToolStudio
     {
         private const string ById = "/dev/serial/by-id";
         private readonly object gate = new object();
-        private System.Threading.Timer timer;
+        private Timer timer;
         private string last;
 
         public event Action<PortSnapshot> Changed;
 
         public void Start()
         {
-            timer = new System.Threading.Timer(delegate { Publish(false); }, null, 0, 1000);
+            timer = new Timer(delegate { Publish(false); }, null, 0, 1000);
         }
 
         public void Refresh()
