@@ -178,14 +178,7 @@ namespace ImageToolStudio.Tests
         [Fact]
         public void DeviceSelfCheckConnectsAcquiresAndWritesTheResult()
         {
-            string result = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "verification", "device-result.txt");
-            if (File.Exists(result)) File.Delete(result);
-            using (MainForm form = new MainForm())
-            {
-                form.StartVerification(true);
-                Application.Run(form);
-            }
-            string written = File.ReadAllText(result);
+            string written = JobTests.SelfCheck(true);
             Assert.Matches("Frames=[1-9]", written);
             Assert.Matches("ParameterReplies=[1-9]", written);
         }

@@ -11,17 +11,22 @@ namespace ImageToolStudio.Tests
 {
     public class JobTests
     {
-        [Fact]
-        public void SelfCheckClosesByItselfAndWritesTheOfflineResult()
+        internal static string SelfCheck(bool hardware)
         {
-            string result = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "verification", "offline-result.txt");
+            string result = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "verification", hardware ? "device-result.txt" : "offline-result.txt");
             if (File.Exists(result)) File.Delete(result);
             using (MainForm form = new MainForm())
             {
-                form.StartVerification(false);
+                form.StartVerification(hardware);
                 Application.Run(form);
             }
-            Assert.Contains("Hardware=False", File.ReadAllText(result));
+            return File.ReadAllText(result);
+        }
+
+        [Fact]
+        public void SelfCheckClosesByItselfAndWritesTheOfflineResult()
+        {
+            Assert.Contains("Hardware=False", SelfCheck(false));
         }
 
         [Fact]
