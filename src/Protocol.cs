@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace ImageToolStudio
 {
@@ -40,18 +41,11 @@ namespace ImageToolStudio
 
         public static byte[] ParseHex(string text)
         {
-            List<byte> bytes = new List<byte>();
-            int high = -1;
-            foreach (char c in text)
-            {
-                if (char.IsWhiteSpace(c)) continue;
-                int digit = Uri.IsHexDigit(c) ? Uri.FromHex(c) : -1;
-                if (digit < 0) throw new ArgumentException(Ui.T("HEX 格式无效：只能包含 0-9、A-F 和空白，且位数须为偶数。"));
-                if (high < 0) high = digit;
-                else { bytes.Add((byte)(high << 4 | digit)); high = -1; }
-            }
-            if (high >= 0) throw new ArgumentException(Ui.T("HEX 格式无效：只能包含 0-9、A-F 和空白，且位数须为偶数。"));
-            return bytes.ToArray();
+            string digits = new string(text.Where(c => !char.IsWhiteSpace(c)).ToArray());
+            if (digits.Length % 2 != 0 || !digits.All(Uri.IsHexDigit)) throw new ArgumentException(Ui.T("HEX 格式无效：只能包含 0-9、A-F 和空白，且位数须为偶数。"));
+            byte[] bytes = new byte[digits.Length / 2];
+            for (int i = 0; i < bytes.Length; i++) bytes[i] = (byte)(Uri.FromHex(digits[2 * i]) << 4 | Uri.FromHex(digits[2 * i + 1]));
+            return bytes;
         }
 
         public static byte[] ReadParameters()
