@@ -4,7 +4,7 @@ public sealed class Traffic{public DateTimeOffset Time;public string Direction;p
 public sealed class CaptureJournal:IDisposable{
 readonly StreamWriter records;readonly FileStream rx;readonly FileStream tx;readonly object gate=new object();readonly JavaScriptSerializer json=new JavaScriptSerializer();bool disposed;
 public readonly string Folder;
-public CaptureJournal(string root,string port,int baud){Folder=Path.Combine(root,SerialSession.Now().ToString("yyyyMMdd_HHmmss_fff")+"_"+port);Directory.CreateDirectory(Folder);records=new StreamWriter(Path.Combine(Folder,"traffic.jsonl"),false,new System.Text.UTF8Encoding(false));records.AutoFlush=true;rx=File.Create(Path.Combine(Folder,"rx.bin"));tx=File.Create(Path.Combine(Folder,"tx.bin"));records.WriteLine(json.Serialize(new{type="session",opened=SerialSession.Now().ToString("o"),port=port,baud=baud,dataBits=8,parity="None",stopBits="One",rts=false,dtr=false}));}
+public CaptureJournal(string root,string port,int baud){Folder=Path.Combine(root,SerialSession.Now().ToString("yyyyMMdd_HHmmss_fff")+"_"+port);Directory.CreateDirectory(Folder);try{records=new StreamWriter(Path.Combine(Folder,"traffic.jsonl"),false,new System.Text.UTF8Encoding(false));records.AutoFlush=true;rx=File.Create(Path.Combine(Folder,"rx.bin"));tx=File.Create(Path.Combine(Folder,"tx.bin"));records.WriteLine(json.Serialize(new{type="session",opened=SerialSession.Now().ToString("o"),port=port,baud=baud,dataBits=8,parity="None",stopBits="One",rts=false,dtr=false}));}catch{if(records!=null)records.Dispose();if(rx!=null)rx.Dispose();if(tx!=null)tx.Dispose();throw;}}
 public void Write(Traffic traffic){lock(gate){if(disposed)return;FileStream raw=traffic.Direction=="RX"?rx:tx;long offset=raw.Position;raw.Write(traffic.Data,0,traffic.Data.Length);raw.Flush();records.WriteLine(json.Serialize(new{type="traffic",time=traffic.Time.ToString("o"),direction=traffic.Direction,length=traffic.Data.Length,offset=offset,base64=Convert.ToBase64String(traffic.Data)}));}}
 public void Dispose(){lock(gate){if(disposed)return;disposed=true;records.Dispose();rx.Dispose();tx.Dispose();}}
 }
@@ -17,7 +17,7 @@ public bool IsOpen{get{return running&&port!=null&&port.IsOpen;}}
 public string CaptureFolder{get{return journal==null?null:journal.Folder;}}
 public static DateTimeOffset Now(){return DateTimeOffset.UtcNow.ToOffset(TimeSpan.FromHours(8));}
 public SerialSession(){Parser.Received+=Images.Accept;}
-public void Open(string name,int baud,string captureRoot){if(running)throw new InvalidOperationException("Port is already open.");
+public void Open(string name,int baud,string captureRoot){if(running)throw new InvalidOperationException("Port is already open.");Close();
 var next=new SerialPort(name,baud,Parity.None,8,StopBits.One){DtrEnable=false,RtsEnable=false,Handshake=Handshake.None,ReadTimeout=200,WriteTimeout=1000,ReadBufferSize=1048576,WriteBufferSize=65536};
 try{next.Open();if(captureRoot!=null)journal=new CaptureJournal(captureRoot,name,baud);}catch{next.Dispose();if(journal!=null){journal.Dispose();journal=null;}throw;}
 port=next;RxBytes=TxBytes=0;Parser.Reset();Images.Reset();running=true;reader=new Thread(ReadLoop){IsBackground=true,Name="ImageTool serial RX"};reader.Start();}

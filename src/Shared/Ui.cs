@@ -28,7 +28,8 @@ namespace ImageToolStudio {
    return d;
   }
   public static DialogResult ShowMessage(IWin32Window owner,string text,string title,MessageBoxButtons buttons,MessageBoxIcon icon){
-   using(var f=new Form{Text=title,Font=new Font(IsEnglish?"Segoe UI":"Microsoft YaHei UI",10),Size=new Size(600,250),MinimumSize=new Size(500,220),StartPosition=FormStartPosition.CenterParent,MinimizeBox=false,MaximizeBox=false,ShowInTaskbar=false})
+   using(var font=new Font(IsEnglish?"Segoe UI":"Microsoft YaHei UI",10))
+   using(var f=new Form{Text=title,Font=font,Size=new Size(600,250),MinimumSize=new Size(500,220),StartPosition=FormStartPosition.CenterParent,MinimizeBox=false,MaximizeBox=false,ShowInTaskbar=false})
    using(var p=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=2,Padding=new Padding(20)})
    using(var t=new TextBox{Multiline=true,ReadOnly=true,BorderStyle=BorderStyle.None,Dock=DockStyle.Fill,Text=text,ScrollBars=ScrollBars.Vertical,BackColor=SystemColors.Control,AccessibleName=title})
    using(var d=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.RightToLeft,WrapContents=false})

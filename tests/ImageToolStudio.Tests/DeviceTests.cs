@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -90,6 +91,36 @@ namespace ImageToolStudio.Tests
             string[] records = File.ReadAllLines(Path.Combine(folder, "traffic.jsonl"));
             Assert.Equal(4, records.Count(r => r.Contains("\"direction\":\"TX\"")));
             Assert.Contains(records, r => r.Contains("\"direction\":\"RX\""));
+        }
+
+        [Fact]
+        public void AReopenAfterAReceiveFailureKeepsTheNewPortAndRecord()
+        {
+            string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string lost = Path.Combine(root, "lost");
+            Directory.CreateDirectory(root);
+            ManualResetEvent disconnected = new ManualResetEvent(false);
+            Action<Traffic> unplug = delegate(Traffic t) { if (t.Direction == "RX" && session.RxBytes > 2) throw new IOException("The scanner was unplugged."); };
+            session.TrafficReceived += unplug;
+            session.Parser.Unframed += delegate { if (!session.IsOpen) Thread.Sleep(500); };
+            session.Disconnected += delegate { disconnected.Set(); };
+            using (Process link = Process.Start("socat", "pty,raw,echo=0,link=" + lost + " pty,raw,echo=0,link=" + lost + "-peer"))
+            using (session)
+            {
+                Until(() => File.Exists(lost + "-peer"), 5000);
+                session.Open(lost, 115200, root);
+                File.WriteAllBytes(lost + "-peer", new byte[] { 0xEF, 0xDF });
+                Until(() => session.RxBytes == 2, 5000);
+                File.WriteAllBytes(lost + "-peer", new byte[] { 0 });
+                Until(() => !session.IsOpen, 5000);
+                session.TrafficReceived -= unplug;
+                link.Kill();
+                session.Open(Port, 115200, root);
+                Assert.True(disconnected.WaitOne(5000));
+                session.Send(Protocol.ReadParameters());
+                Assert.Equal(640, Next(parameters).Width);
+                Assert.Contains(File.ReadAllLines(Path.Combine(session.CaptureFolder, "traffic.jsonl")), r => r.Contains("\"direction\":\"TX\""));
+            }
         }
 
         [Fact]
