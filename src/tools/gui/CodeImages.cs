@@ -14,7 +14,7 @@ namespace ImageToolStudio
                 Options = new DatamatrixEncodingOptions {
                     Width = 1, Height = 1, Margin = 0,
                     SymbolShape = ZXing.Datamatrix.Encoder.SymbolShapeHint.FORCE_SQUARE,
-                    DefaultEncodation = 0
+                    DefaultEncodation = ZXing.Datamatrix.Encoder.Encodation.ASCII
                 }
             };
             using (Bitmap raw = writer.Write(text))
