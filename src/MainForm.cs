@@ -863,7 +863,7 @@ namespace ImageToolStudio
                 try
                 {
                     decodePoints = NativeMetadata.Decode(frame.Metadata);
-                    foreach (DeviceDecode point in decodePoints) AppendScan(Ui.T("[模组] ID=") + (char)point.CodeId + "  " + point.Text);
+                    foreach (DeviceDecode decode in decodePoints) AppendScan(Ui.T("[模组] ID=") + (char)decode.CodeId + "  " + decode.Text);
                 }
                 catch (Exception exc) { notices.Enqueue("Metadata parsing failed: " + exc.Message); }
             }
@@ -894,13 +894,12 @@ namespace ImageToolStudio
             {
                 foreach (DeviceDecode item in decodePoints)
                 {
-                    Point[] raw = item.Points;
                     PointF ToDisplay(Point p)
                     {
                         return new PointF(left + (rotation.SelectedIndex == 1 ? original.Width - 1 - p.X : p.X) * scale,
                             top + (rotation.SelectedIndex == 1 ? original.Height - 1 - p.Y : p.Y) * scale);
                     }
-                    PointF[] displayed = raw.Select(ToDisplay).ToArray();
+                    PointF[] displayed = item.Points.Select(ToDisplay).ToArray();
                     e.Graphics.DrawPolygon(pen, displayed);
                 }
             }
