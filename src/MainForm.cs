@@ -180,7 +180,7 @@ namespace ImageToolStudio
             topBar.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 140));
             Label productTitle = new Label { Text = Ui.T("obvirix  /  ImageTool Studio"), Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Font = new Font(Ui.IsEnglish ? "Segoe UI" : "Microsoft YaHei UI", 15F, FontStyle.Bold) };
             deviceInfo.Text = Ui.T("未连接"); deviceInfo.AutoEllipsis = true; deviceInfo.TextAlign = ContentAlignment.MiddleRight;
-            deviceInfo.Dock = DockStyle.Right; deviceInfo.Width = 400; deviceInfo.ForeColor = Muted; deviceInfo.Dock = DockStyle.Fill;
+            deviceInfo.Width = 400; deviceInfo.ForeColor = Muted; deviceInfo.Dock = DockStyle.Fill;
             topBar.Controls.Add(productTitle, 0, 0); topBar.Controls.Add(deviceInfo, 1, 0);
             Button aboutButton = Command(Ui.T("关于公司"), delegate { using (AboutForm about = new AboutForm()) { about.ShowDialog(this); } }, 125);
             topBar.Controls.Add(aboutButton, 2, 0);
@@ -211,7 +211,7 @@ namespace ImageToolStudio
             SelectPreferredBaud();
             Configure(connect, Ui.T("连接"), ToggleConnection, 85); connect.BackColor = Accent; connect.ForeColor = Color.White;
             Button refresh = Command(Ui.T("刷新串口"), RefreshPorts, 85); refresh.AccessibleName = Ui.T("刷新端口");
-            record.Text = Ui.T("记录原始数据"); record.AutoSize = true; record.Checked = true; record.Margin = new Padding(12, 10, 6, 4);
+            record.Text = Ui.T("记录原始数据"); record.AutoSize = true; record.Checked = true;
             connection.Controls.AddRange(new Control[] { mode, LabelText(Ui.T("串口")), ports, autoPort, refresh, LabelText(Ui.T("波特率")), baud, connect });
             TableLayoutPanel detectionBar = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1 };
             detectionBar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
@@ -382,7 +382,7 @@ namespace ImageToolStudio
             toolbar.Controls.AddRange(new Control[] { LabelText(Ui.T("编码")), encoding, Command(Ui.T("清空"), delegate { scanLog.Clear(); }, 80), Command(Ui.T("复制全部"), delegate { if (scanLog.TextLength > 0) Clipboard.SetText(scanLog.Text); }, 105), Command(Ui.T("导出结果"), ExportScanLog, 105), Command(Ui.T("返回功能设置"), delegate { workspaceTabs.SelectedIndex = 1; }, 125) });
             top.Controls.Add(toolbar, 0, 0);
             scanLog.Multiline = true; scanLog.ReadOnly = true; scanLog.ScrollBars = ScrollBars.Both; scanLog.WordWrap = false;
-            scanLog.Dock = DockStyle.Fill; scanLog.BackColor = Color.White; scanLog.BorderStyle = BorderStyle.None; scanLog.Font = new Font("Consolas", 12); scanLog.AccessibleName = Ui.T("扫码结果");
+            scanLog.Dock = DockStyle.Fill; scanLog.BackColor = Color.White; scanLog.Font = new Font("Consolas", 12); scanLog.AccessibleName = Ui.T("扫码结果");
             scanLog.BorderStyle = BorderStyle.FixedSingle;
             top.Controls.Add(scanLog, 0, 1);
             TableLayoutPanel manualLayout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2 };
